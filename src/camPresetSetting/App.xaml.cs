@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace camPresetSetting
+{
+    public partial class App : Application
+    {
+    }
+}

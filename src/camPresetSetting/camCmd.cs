@@ -58,8 +58,8 @@ namespace camPresetSetting
 
                 Thread.Sleep(100);
 
-                sock.Receive(rcvBuffer, rcvBuffer.Length, SocketFlags.None);
-                strRcvMsg = System.Text.Encoding.GetEncoding("SHIFT-JIS").GetString(rcvBuffer);
+                int     nRcvSize        = sock.Receive(rcvBuffer, rcvBuffer.Length, SocketFlags.None);
+                strRcvMsg = System.Text.Encoding.GetEncoding("SHIFT-JIS").GetString(rcvBuffer, 0, nRcvSize);
 
                 sock.Close();
 

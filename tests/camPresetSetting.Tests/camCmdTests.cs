@@ -74,8 +74,9 @@ namespace camPresetSetting.Tests
             send(m_camCmd.zoomPostion("7B0"));
             Assert.True(m_camCmd.presetPlay(2.ToString("00")));
 
-            Assert.Contains("\r\n\r\naPC6A408200", m_camCmd.absolutevalueCmd());
-            Assert.Contains("\r\n\r\ngz6A0", m_camCmd.zoomPostion());
+            // 返答は受信した分だけ（後ろに空きバッファの NUL が付かない）
+            Assert.EndsWith("\r\n\r\naPC6A408200", m_camCmd.absolutevalueCmd(), System.StringComparison.Ordinal);
+            Assert.EndsWith("\r\n\r\ngz6A0", m_camCmd.zoomPostion(), System.StringComparison.Ordinal);
         }
 
         [Fact]

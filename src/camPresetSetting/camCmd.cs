@@ -263,7 +263,7 @@ namespace camPresetSetting
                 strSndcommand += "PST2"; 
                 strSndcommand += m_strRes;
 
-                send(m_strCamIp, m_ipCam, strSndcommand);
+                bRet = send(m_strCamIp, m_ipCam, strSndcommand);
             }
             catch (Exception ex)
             {
@@ -287,7 +287,7 @@ namespace camPresetSetting
                 strSndcommand += "UPVS000"; 
                 strSndcommand += m_strRes;
 
-                send(m_strCamIp, m_ipCam, strSndcommand);
+                bRet = send(m_strCamIp, m_ipCam, strSndcommand);
             }
             catch (Exception ex)
             {

@@ -59,6 +59,10 @@ namespace camPresetSetting.Tests
             Assert.Equal("0", power());
             query(m_camCmd.powerOnCmd());
             Assert.Equal("1", power());
+
+            // init(): プリセットスピードの設定が届いたことを返す
+            Assert.True(m_camCmd.presetSpeedTable());
+            Assert.True(m_camCmd.presetSpeed());
         }
 
         [Fact]

@@ -303,21 +303,21 @@ namespace camPresetSetting
         /// <param name="nNo"></param>
         public string presetMemory(int nNo)
         {
-            string strGetData   = "";
+            string strCommand   = "";
 
             try
             {
-                strGetData = m_strControlCommand;
-                strGetData += "M";
-                strGetData += nNo.ToString("00");
-                strGetData += m_strRes;
+                strCommand = m_strControlCommand;
+                strCommand += "M";
+                strCommand += nNo.ToString("00");
+                strCommand += m_strRes;
             }
             catch (Exception ex)
             {
                 logger.Error(ex.ToString());
             }
 
-            return strGetData;
+            return strCommand;
         }
 
         /// <summary>
@@ -348,16 +348,16 @@ namespace camPresetSetting
         /// <summary>
         /// pingチェック
         /// </summary>
-        /// <param name="path"></param>
+        /// <param name="strIpAddress"></param>
         /// <returns></returns>
-        public bool PingCheck(string path)
+        public bool PingCheck(string strIpAddress)
         {
  	        bool bRet   = false;
             Ping ping   = new Ping();
 
             try
             {
-                IPAddress objCamAddress     = System.Net.IPAddress.Parse(path);
+                IPAddress objCamAddress     = System.Net.IPAddress.Parse(strIpAddress);
 
                 if (ping.Send(objCamAddress, 100).Status == IPStatus.Success)
                 {

@@ -553,24 +553,24 @@ namespace camPresetSetting
             {
                 logger.Debug("接続ボタン押下");
                 // IP入力ボックスの値を取得
-                string strTaintIp = textBox.Text;
+                string strTargetIp = textBox.Text;
                 // Comboのインデックス値を取得
-                int nIndex = Choi.SelectedIndex;
+                int nComboIndex = Choi.SelectedIndex;
 
                 // 対象カメラIPタイプの判別
-                if (strTaintIp != "")
+                if (strTargetIp != "")
                 {
-                    if (ipParse(strTaintIp))
+                    if (ipParse(strTargetIp))
                     {
-                        m_camCmd.m_strCamIp = strTaintIp;
+                        m_camCmd.m_strCamIp = strTargetIp;
 
-                        if (nIndex != -1)
+                        if (nComboIndex != -1)
                         {
-                            if (nIndex == 0)
+                            if (nComboIndex == 0)
                             {
                                 m_strCamName = m_strCamName1c;
                             }
-                            else if (nIndex == 1)
+                            else if (nComboIndex == 1)
                             {
                                 m_strCamName = m_strCamName2c;
                             }
@@ -579,7 +579,7 @@ namespace camPresetSetting
                             if (m_camCmd.PingCheck(m_camCmd.m_strCamIp) == true)
                             {
                                 // 接続カメラIP更新
-                                TargetCamName.Content = strTaintIp;
+                                TargetCamName.Content = strTargetIp;
 
                                 // カメラIPアドレスからのデータを受信するためのIPEndPointクラスを生成
                                 m_camCmd.m_hostAddressCam = System.Net.IPAddress.Parse(m_camCmd.m_strCamIp);
@@ -943,9 +943,9 @@ namespace camPresetSetting
                 // カウンター初期化
                 int nCount = 0;
                 // カウンターに取得した状態を足していく
-                foreach (bool? nIdx in isCheckList)
+                foreach (bool? isChecked in isCheckList)
                 {
-                    if (nIdx == true)
+                    if (isChecked == true)
                         nCount++;
                 }
                 // いずれかにチェックが入っていた場合
@@ -957,9 +957,9 @@ namespace camPresetSetting
                     stMsg += "以下のプリセット位置を読み込みます。\n\n";
 
                     // チェックが入っているプリセットを配列
-                    foreach (bool? nIdx in isCheckList)
+                    foreach (bool? isChecked in isCheckList)
                     {
-                        if (nIdx == true)
+                        if (isChecked == true)
                             stMsg += "【Preset " + nCounter + "】\n";
                         nCounter++;
                     }
@@ -1004,9 +1004,9 @@ namespace camPresetSetting
                 // カウンター初期化
                 int nCount = 0;
                 // カウンターに取得した状態を足していく
-                foreach (bool? nIdx in isCheckList)
+                foreach (bool? isChecked in isCheckList)
                 {
-                    if (nIdx == true)
+                    if (isChecked == true)
                         nCount++;
                 }
                 // いずれかにチェックが入っていた場合
@@ -1018,9 +1018,9 @@ namespace camPresetSetting
                     stMsg += "以下のプリセットを登録します。\n\n";
 
                     // チェックが入っているプリセットを配列
-                    foreach (bool? nIdx in isCheckList)
+                    foreach (bool? isChecked in isCheckList)
                     {
-                        if (nIdx == true)
+                        if (isChecked == true)
                             stMsg += "【Preset " + nCounter + "】\n";
                         nCounter++;
                     }
@@ -1052,7 +1052,7 @@ namespace camPresetSetting
         /// <returns></returns>
         private bool ReadingValue()
         {
-            bool strBak = false;
+            bool bRtn = false;
             try
             {
                 // プリセット読込処理用チェックボックス配列
@@ -1065,14 +1065,14 @@ namespace camPresetSetting
                 progressRateOn();
                 // タイマスタート
                 m_PresetReadingTimer.Start();
-                strBak = true;
+                bRtn = true;
             }
             catch (Exception ex)
             {
-                strBak = false;
+                bRtn = false;
                 logger.Error(ex);
             }
-            return strBak;
+            return bRtn;
         }
 
         /// <summary>
@@ -1081,7 +1081,7 @@ namespace camPresetSetting
         /// <returns></returns>
         private bool RegistrationPrest()
         {
-            bool strBak = false;
+            bool bRtn = false;
 
             try
             {
@@ -1097,14 +1097,14 @@ namespace camPresetSetting
                 progressRateOn();
                 // タイマスタート
                 m_PresetRegistrationTimer.Start();
-                strBak = true;
+                bRtn = true;
             }
             catch (Exception ex)
             {
-                strBak = false;
+                bRtn = false;
                 logger.Error(ex);
             }
-            return strBak;
+            return bRtn;
         }
 
         /// <summary>

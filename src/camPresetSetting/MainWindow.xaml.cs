@@ -190,9 +190,9 @@ namespace camPresetSetting
             try
             {
                 m_dSet = new DataSet();
-                ((ISupportInitialize)(m_dSet)).BeginInit();
+                m_dSet.BeginInit();
                 m_dSet.DataSetName = "NewDataSet";          // システム規定値
-                ((ISupportInitialize)(m_dSet)).EndInit();
+                m_dSet.EndInit();
 
                 m_strReadPath = "";
                 if (m_strCamName.Equals(m_strCamName1c))
@@ -1157,11 +1157,9 @@ namespace camPresetSetting
                 bool bTmpFlag = mbInhibitDataEvent;
                 mbInhibitDataEvent = true;
 
-                DataRow[] foundRows = (DataRow[])dt.Select("", sortKey + " " + sortOrder).Clone();
+                DataRow[] foundRows = dt.Select("", sortKey + " " + sortOrder);
 
-                DataTable newTable = new DataTable(TableName);
-
-                newTable = dt.Clone();
+                DataTable newTable = dt.Clone();
 
 
                 foreach (DataRow foundRow in foundRows)

@@ -1191,11 +1191,6 @@ namespace camPresetSetting
         }
 
         /// <summary>
-        /// テーブル名
-        /// </summary>
-        public string TableName { get; set; }
-
-        /// <summary>
         /// 灯火ボタン処理
         /// </summary>
         public void lblLightingLo()

@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
-using System.ComponentModel;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
 using log4net;
